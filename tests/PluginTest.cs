@@ -43,18 +43,24 @@ namespace Tests
 
         protected string Output => _output.ToString();
 
+        protected int Count(string text) => Output.Split(text).Length - 1;
+
         protected static void Frames(int count, float seconds = 0.1f)
         {
             for (int frame = 0; frame < count; frame++)
                 PlayerLoop.Frame(seconds);
         }
 
-        /// <summary>A character as the game builds one: view, character, data, voice, climbing.</summary>
-        protected static Character NewCharacter(Player owner)
+        /// <summary>
+        /// A character as the game builds one: view, character, data, voice, climbing; shape sets
+        /// the character up before its data wakes.
+        /// </summary>
+        protected static Character NewCharacter(Player owner, Action<Character> shape = null)
         {
             GameObject body = new GameObject();
             body.AddComponent<PhotonView>().Owner = owner;
             Character character = body.AddComponent<Character>();
+            shape?.Invoke(character);
             body.AddComponent<CharacterData>();
             body.AddComponent<CharacterVoiceHandler>();
             body.AddComponent<CharacterClimbing>();
