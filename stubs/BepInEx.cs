@@ -12,14 +12,10 @@ namespace BepInEx
     {
         public BepInPlugin(string guid, string name, string version)
         {
-            Guid = guid;
             Name = name;
-            Version = version;
         }
 
-        public string Guid { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
