@@ -93,7 +93,7 @@ public sealed class Character : MonoBehaviour
 
 public sealed class CharacterData : MonoBehaviour
 {
-    // The player registry; indexing it with a missing owner throws for the key "key".
+    // The player registry; indexing it with a null owner throws ArgumentNullException for "key".
     private static Dictionary<Player, CharacterData> m_instances = new Dictionary<Player, CharacterData>();
 
     public bool canCommunicateWith;

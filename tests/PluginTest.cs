@@ -23,12 +23,14 @@ namespace Tests
         protected PluginTest()
         {
             Console.SetOut(_output);
-            PlayerLoop.Frame(10f);
-            Character.localCharacter = null;
+            // A new room and an unready map first, so that a spawn still waiting from an earlier
+            // test ends in the frame below instead of spawning.
+            PhotonNetwork.CurrentRoom = new Room();
             GameHandler.Instance = null;
             GameHandler.IsOnIsland = GameHandler.IsInGameplayScene = false;
             GameHandler.IsInMultiplayerScene = GameHandler.IsOnIslandAndInitialized = false;
-            PhotonNetwork.CurrentRoom = new Room();
+            PlayerLoop.Frame(10f);
+            Character.localCharacter = null;
             LoadPlugin();
         }
 
