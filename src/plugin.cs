@@ -236,27 +236,29 @@ namespace CrossplayStutterFix
         [HarmonyPrepare]
         private static bool Prepare() => VoiceInitializationManager.Available;
 
+        // The game's check runs only once the player's data is registered, so its platform blocks
+        // and user mutes hold; before that it would fail, and the player is queued instead.
         [HarmonyPrefix]
         [HarmonyPatch("CheckCommunicationWithUser")]
         private static bool InitializePlayer(Player p)
         {
-            VoiceInitializationManager.InitializeOrQueue(p);
-            return false;
+            return VoiceInitializationManager.InitializeOrQueue(p);
         }
 
         [HarmonyPrefix]
         [HarmonyPatch("CheckCommunicationWithCharacter")]
         private static bool InitializeCharacter(Character c)
         {
-            if (CharacterDataRegistryPatch.IsPlayerCharacter(c))
-                VoiceInitializationManager.InitializeOrQueue(c.photonView.Controller);
-            return false;
+            return CharacterDataRegistryPatch.IsPlayerCharacter(c)
+                && VoiceInitializationManager.InitializeOrQueue(c.photonView.Controller);
         }
 
-        internal static void AllowCommunication(CharacterData data)
+        // The game's own check, unpatched, for data that becomes ready after the game asked.
+        [HarmonyReversePatch]
+        [HarmonyPatch("CheckCommunicationWithUser")]
+        internal static void CheckCommunication(CharacterVoiceHandler handler, Player p)
         {
-            data.canCommunicateWith = true;
-            data.isMuted = false;
+            // Harmony replaces this body with the game's method.
         }
     }
 
@@ -299,14 +301,14 @@ namespace CrossplayStutterFix
         internal static bool Available =>
             CharacterDataRegistryPatch.Available && HandlerCharacter != null && HandlerData != null;
 
-        internal static void InitializeOrQueue(Player player)
+        internal static bool InitializeOrQueue(Player player)
         {
             if (player == null)
-                return;
+                return false;
             if (TryInitialize(player))
             {
                 RemovePendingPlayer(player.ActorNumber);
-                return;
+                return true;
             }
             // One entry per actor number; a repeated request swaps in the newer Player object but
             // keeps the first expiry, so the 30 second window does not restart.
@@ -315,10 +317,11 @@ namespace CrossplayStutterFix
                 if (PendingPlayers[index].Player.ActorNumber == player.ActorNumber)
                 {
                     PendingPlayers[index].Player = player;
-                    return;
+                    return false;
                 }
             }
             PendingPlayers.Add(new PendingPlayer(player, Time.realtimeSinceStartup + RetryTimeout));
+            return false;
         }
 
         internal static void DataRegistered(Player player, CharacterData data)
@@ -327,7 +330,6 @@ namespace CrossplayStutterFix
             // exist and the data belongs to a player.
             if (!Available || !CharacterDataRegistryPatch.IsPlayerData(data))
                 return;
-            VoiceDataInitializationPatch.AllowCommunication(data);
             RemovePendingPlayer(player.ActorNumber);
             RebindHandlers(player, data);
         }
@@ -423,7 +425,6 @@ namespace CrossplayStutterFix
             {
                 return false;
             }
-            VoiceDataInitializationPatch.AllowCommunication(data);
             RebindHandlers(player, data);
             return true;
         }
@@ -440,7 +441,7 @@ namespace CrossplayStutterFix
                 return false;
             }
             HandlerData.Invoke(handler) = data;
-            VoiceDataInitializationPatch.AllowCommunication(data);
+            VoiceDataInitializationPatch.CheckCommunication(handler, player);
             return true;
         }
 
@@ -464,6 +465,7 @@ namespace CrossplayStutterFix
                 if (owner != null && owner.ActorNumber == player.ActorNumber)
                 {
                     HandlerData.Invoke(handler) = data;
+                    VoiceDataInitializationPatch.CheckCommunication(handler, player);
                     RemovePendingHandler(handler);
                 }
             }

@@ -133,14 +133,18 @@ public sealed class CharacterClimbing : MonoBehaviour
 
 public sealed class CharacterVoiceHandler : MonoBehaviour
 {
+    // Stand in for the platform's block list and the local user's mutes, by actor number.
+    public static readonly HashSet<int> Blocked = new HashSet<int>();
+    public static readonly HashSet<int> Muted = new HashSet<int>();
+
     private Character m_character;
     private CharacterData m_characterData;
 
     public void CheckCommunicationWithUser(Player p)
     {
         CharacterData.TryGetPlayerData(p, out CharacterData data);
-        data.canCommunicateWith = true;
-        data.isMuted = false;
+        data.canCommunicateWith = !Blocked.Contains(p.ActorNumber);
+        data.isMuted = Muted.Contains(p.ActorNumber);
     }
 
     public void CheckCommunicationWithCharacter(Character c)

@@ -31,6 +31,8 @@ namespace Tests
             GameHandler.IsInMultiplayerScene = GameHandler.IsOnIslandAndInitialized = false;
             PlayerLoop.Frame(10f);
             Character.localCharacter = null;
+            CharacterVoiceHandler.Blocked.Clear();
+            CharacterVoiceHandler.Muted.Clear();
             LoadPlugin();
         }
 

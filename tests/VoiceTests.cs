@@ -17,6 +17,15 @@ namespace Tests
         private static CharacterData BoundData(CharacterVoiceHandler voice) =>
             Traverse.Create(voice).Field<CharacterData>("m_characterData").Value;
 
+        // A character with no data of its own: its handler waits for the owner's record.
+        private static CharacterVoiceHandler NewVoice(Player owner)
+        {
+            GameObject body = new GameObject();
+            body.AddComponent<PhotonView>().Owner = owner;
+            body.AddComponent<Character>();
+            return body.AddComponent<CharacterVoiceHandler>();
+        }
+
         private static void Mute(CharacterData data)
         {
             data.canCommunicateWith = false;
@@ -27,18 +36,27 @@ namespace Tests
         public void VoiceCheckBeforeTheDataIsRegisteredWaitsForIt()
         {
             Player player = new Player { ActorNumber = 1 };
+            Player blocked = new Player { ActorNumber = 2 };
+            CharacterVoiceHandler.Blocked.Add(2);
+            CharacterVoiceHandler.Muted.Add(2);
             Character character = NewCharacter(null);
+            Character blockedCharacter = NewCharacter(null);
             CharacterVoiceHandler voice = character.GetComponent<CharacterVoiceHandler>();
             Mute(character.data);
             voice.CheckCommunicationWithUser(player);
+            blockedCharacter.GetComponent<CharacterVoiceHandler>().CheckCommunicationWithUser(blocked);
             Frames(3);
 
             character.photonView.Owner = player;
+            blockedCharacter.photonView.Owner = blocked;
             Frames(3);
 
             Assert.True(character.data.canCommunicateWith);
             Assert.False(character.data.isMuted);
             Assert.Same(character.data, BoundData(voice));
+            // The game's own check decides, so a platform block and a user's mute stay.
+            Assert.False(blockedCharacter.data.canCommunicateWith);
+            Assert.True(blockedCharacter.data.isMuted);
         }
 
         [Fact]
@@ -71,17 +89,16 @@ namespace Tests
             Player late = new Player { ActorNumber = 1 };
             Player inTime = new Player { ActorNumber = 2 };
             Player silent = new Player { ActorNumber = 3 };
-            CharacterVoiceHandler voice = NewCharacter(new Player { ActorNumber = 4 }).GetComponent<CharacterVoiceHandler>();
-            voice.CheckCommunicationWithUser(late);
+            // Their handlers' own waits end with the late player's, so only the player queue reaches them.
+            CharacterVoiceHandler lateVoice = NewVoice(late);
+            CharacterVoiceHandler inTimeVoice = NewVoice(inTime);
+            Frames(1);
+            lateVoice.CheckCommunicationWithUser(late);
             Frames(1, 20f);
             // A repeated request keeps the first expiry.
-            voice.CheckCommunicationWithUser(late);
-            voice.CheckCommunicationWithUser(inTime);
-            // A character with no data of its own: its handler waits for the owner's record.
-            GameObject body = new GameObject();
-            body.AddComponent<PhotonView>().Owner = silent;
-            body.AddComponent<Character>();
-            CharacterVoiceHandler waiting = body.AddComponent<CharacterVoiceHandler>();
+            lateVoice.CheckCommunicationWithUser(late);
+            inTimeVoice.CheckCommunicationWithUser(inTime);
+            CharacterVoiceHandler waiting = NewVoice(silent);
             Frames(1, 11f);
 
             CharacterData lateData = NewCharacter(null).data;
@@ -103,6 +120,7 @@ namespace Tests
             Player player = new Player { ActorNumber = 1 };
             CharacterVoiceHandler voice = NewCharacter(player).GetComponent<CharacterVoiceHandler>();
             Frames(1);
+            Assert.True(BoundData(voice).canCommunicateWith);
             Character newer = NewCharacter(player);
             Assert.Same(newer.data, BoundData(voice));
 
