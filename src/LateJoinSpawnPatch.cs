@@ -82,7 +82,10 @@ internal static class LateJoinSpawnPatch
         flight.Running = true;
         try
         {
-            return spawner.StartCoroutine(Run(spawner, routine, flight, currentMapStage, lastReviveSegment, message.Sender));
+            // The plugin hosts the wrapper: a coroutine stopped with its spawner's object never
+            // reaches its finally, which would leave the flight running; Run ends on its own once
+            // the spawner is gone or inactive.
+            return Plugin.Instance.StartCoroutine(Run(spawner, routine, flight, currentMapStage, lastReviveSegment, message.Sender));
         }
         catch
         {
@@ -152,8 +155,8 @@ internal static class LateJoinSpawnPatch
         }
         finally
         {
-            // Runs on normal end, timeout, exception, or StopCoroutine, so a new request can
-            // always start afterwards.
+            // Runs on normal end, timeout or exception, so a new request can always start
+            // afterwards.
             flight.Running = false;
             (routine as IDisposable)?.Dispose();
         }

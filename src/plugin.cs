@@ -20,11 +20,14 @@ namespace CrossplayStutterFix
 
         internal static ManualLogSource Log;
 
+        internal static Plugin Instance;
+
         private Harmony _harmony;
 
         private void Awake()
         {
             Log = Logger;
+            Instance = this;
             _harmony = new Harmony(Guid);
             foreach (Type type in typeof(Plugin).Assembly.GetTypes())
             {

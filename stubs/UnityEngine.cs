@@ -48,6 +48,16 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
+        public bool activeSelf { get; private set; } = true;
+
+        /// <summary>Deactivating stops the coroutines of its behaviours, as Unity does, without their finally blocks.</summary>
+        public void SetActive(bool value)
+        {
+            activeSelf = value;
+            if (!value)
+                PlayerLoop.Coroutines.RemoveAll(running => running.Owner.gameObject == this);
+        }
+
         /// <summary>Awake runs at once; an exception there is printed and the component stays.</summary>
         public T AddComponent<T>() where T : Component, new()
         {
@@ -93,7 +103,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
 
-        public bool isActiveAndEnabled => enabled && this != null;
+        public bool isActiveAndEnabled => enabled && this != null && gameObject.activeSelf;
     }
 
     public class MonoBehaviour : Behaviour
@@ -104,7 +114,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (PlayerLoop.Step(routine))
-                PlayerLoop.Coroutines.Add(routine);
+                PlayerLoop.Coroutines.Add((this, routine));
             return new Coroutine();
         }
     }
@@ -149,7 +159,8 @@ namespace UnityEngine
     public static class PlayerLoop
     {
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
-        internal static readonly List<IEnumerator> Coroutines = new List<IEnumerator>();
+        internal static readonly List<(MonoBehaviour Owner, IEnumerator Routine)> Coroutines =
+            new List<(MonoBehaviour Owner, IEnumerator Routine)>();
 
         /// <summary>
         /// Moves the clock on by the given seconds, runs Start once on each new enabled behaviour,
@@ -172,10 +183,11 @@ namespace UnityEngine
                 if (behaviour != null && behaviour.enabled)
                     Send(behaviour, "Update");
             }
-            foreach (IEnumerator routine in Coroutines.ToArray())
+            // A destroyed owner's coroutines stop, again without their finally blocks.
+            foreach ((MonoBehaviour Owner, IEnumerator Routine) running in Coroutines.ToArray())
             {
-                if (!Step(routine))
-                    Coroutines.Remove(routine);
+                if (running.Owner == null || !Step(running.Routine))
+                    Coroutines.Remove(running);
             }
         }
 

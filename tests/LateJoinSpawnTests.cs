@@ -65,22 +65,24 @@ namespace Tests
         }
 
         [Fact]
-        public void WaitEndsWhenTheSenderOrRoomChangesOrAfterTwoMinutes()
+        public void WaitEndsWhenTheSenderRoomOrSpawnerChangesOrAfterTwoMinutes()
         {
-            Action<Player>[] endings =
+            Action<CharacterSpawner, Player>[] endings =
             {
-                sender => sender.IsMasterClient = false,
-                sender => PhotonNetwork.CurrentRoom = new Room(),
-                sender => PlayerLoop.Frame(121f),
+                (spawner, sender) => sender.IsMasterClient = false,
+                (spawner, sender) => PhotonNetwork.CurrentRoom = new Room(),
+                (spawner, sender) => PlayerLoop.Frame(121f),
+                (spawner, sender) => spawner.gameObject.SetActive(false),
             };
-            foreach (Action<Player> end in endings)
+            foreach (Action<CharacterSpawner, Player> end in endings)
             {
                 CharacterSpawner spawner = NewSpawner();
                 Player sender = NewMaster();
                 Request(spawner, sender);
                 Frames(1);
-                end(sender);
+                end(spawner, sender);
                 Frames(1);
+                spawner.gameObject.SetActive(true);
                 GameHandler.IsOnIslandAndInitialized = true;
                 Frames(2);
                 Assert.False(HasSpawned(spawner));
