@@ -123,6 +123,8 @@ internal static class LateJoinSpawnPatch
                     : GameHandler.Instance != null && GameHandler.IsInMultiplayerScene;
                 if (ready)
                 {
+                    // A later loss of readiness waits its own 120 seconds.
+                    waiting_since = Time.realtimeSinceStartup;
                     if (logged_wait)
                     {
                         LifecycleDiagnostics.Warn("spawn-map-ready", "Scene/map initialized; resuming the original late-join spawn routine.");
