@@ -47,13 +47,13 @@ internal static class LateJoinSpawnPatch
             return code;
         }
 
-        int start_index = code.FindIndex(i => i.Calls(start));
+        int startIndex = code.FindIndex(i => i.Calls(start));
         // The single StartCoroutine call is replaced so the instance and routine already on the
         // stack stay there; the RPC's currentMapStage, lastReviveSegment and message info are
         // pushed after them to match StartOnce's parameter order.
-        code[start_index].opcode = OpCodes.Ldarg_1; // currentMapStage
-        code[start_index].operand = null;
-        code.InsertRange(start_index + 1, new[]
+        code[startIndex].opcode = OpCodes.Ldarg_1; // currentMapStage
+        code[startIndex].operand = null;
+        code.InsertRange(startIndex + 1, new[]
         {
             new CodeInstruction(OpCodes.Ldarg_3), // lastReviveSegment
             new CodeInstruction(OpCodes.Ldarg_S, (byte)4), // RPC message info
@@ -106,9 +106,9 @@ internal static class LateJoinSpawnPatch
             Photon.Realtime.Room room = PhotonNetwork.CurrentRoom;
             // Anything other than a fresh Beach start with no revive segment (int.MinValue) must
             // wait for the island map, not just the multiplayer scene.
-            bool map_wait = currentMapStage != Segment.Beach || lastReviveSegment != int.MinValue;
-            float waiting_since = Time.realtimeSinceStartup;
-            bool logged_wait = false;
+            bool mapWait = currentMapStage != Segment.Beach || lastReviveSegment != int.MinValue;
+            float waitingSince = Time.realtimeSinceStartup;
+            bool loggedWait = false;
             // The loop ends silently once the spawner is gone or disabled, the player has already
             // spawned, the room changed, or the sender is no longer master client.
             while (spawner != null && spawner.isActiveAndEnabled && !HasSpawned(spawner) &&
@@ -116,19 +116,19 @@ internal static class LateJoinSpawnPatch
             {
                 // Once the island or a gameplay scene is seen, map readiness stays required even
                 // if those flags later drop.
-                map_wait |= GameHandler.IsOnIsland ||
+                mapWait |= GameHandler.IsOnIsland ||
                     (GameHandler.Instance != null && GameHandler.IsInGameplayScene);
-                bool ready = map_wait
+                bool ready = mapWait
                     ? GameHandler.IsOnIslandAndInitialized
                     : GameHandler.Instance != null && GameHandler.IsInMultiplayerScene;
                 if (ready)
                 {
                     // A later loss of readiness waits its own 120 seconds.
-                    waiting_since = Time.realtimeSinceStartup;
-                    if (logged_wait)
+                    waitingSince = Time.realtimeSinceStartup;
+                    if (loggedWait)
                     {
                         LifecycleDiagnostics.Warn("spawn-map-ready", "Scene/map initialized; resuming the original late-join spawn routine.");
-                        logged_wait = false;
+                        loggedWait = false;
                     }
                     // The original routine is stepped by hand only while ready, so it pauses again
                     // if readiness is lost mid-spawn.
@@ -137,16 +137,16 @@ internal static class LateJoinSpawnPatch
                     continue;
                 }
                 // Real time is used so the 120-second limit holds even when timeScale is zero.
-                if (Time.realtimeSinceStartup - waiting_since >= ReadinessTimeout)
+                if (Time.realtimeSinceStartup - waitingSince >= ReadinessTimeout)
                 {
                     LifecycleDiagnostics.Warn(
                         "spawn-map-timeout",
                         "Late-join spawn timed out waiting for scene/map readiness; no airport fallback was attempted. A fresh host request can retry.");
                     yield break;
                 }
-                if (!logged_wait)
+                if (!loggedWait)
                 {
-                    logged_wait = true;
+                    loggedWait = true;
                     LifecycleDiagnostics.Warn(
                         "spawn-map-wait",
                         $"Deferring late-join spawn until scene/map initialization is ready (segment={currentMapStage}, lastRevive={lastReviveSegment}).");
