@@ -505,7 +505,7 @@ namespace CrossplayStutterFix
         private static readonly AccessTools.FieldRef<CharacterClimbing, Character> ClimbingCharacter =
             SafeBindings.Field<CharacterClimbing, Character>("character");
 
-        private static readonly MethodInfo Warn =
+        private static readonly MethodInfo WarpWarning =
             AccessTools.Method(typeof(LifecycleDiagnostics), nameof(LifecycleDiagnostics.WarpWarning));
 
         [HarmonyPrepare]
@@ -547,7 +547,7 @@ namespace CrossplayStutterFix
                 else if (instruction.Calls(LogError))
                 {
                     instruction.opcode = OpCodes.Call;
-                    instruction.operand = Warn;
+                    instruction.operand = WarpWarning;
                 }
                 yield return instruction;
             }
